@@ -45,12 +45,12 @@ namespace ComfyBridge
             // copy, but any unrelated process that now has that PID also counts as running.
             if (Properties.Settings.Default.ComfyUIProcessID == 0 || !IsProcessRunning(Properties.Settings.Default.ComfyUIProcessID))
             {
-                string MainPath = @"E:\Documents\Stable Diffusion\ComfyUI\python_embeded\python.exe";
+                string MainPath = ep.GetParameter("ComfyUIPythonPath");
                 string Variables = @"-s ComfyUI\main.py --windows-standalone-build --disable-auto-launch";
 
                 comfyUIProcess = new Process();
                 comfyUIProcess.StartInfo.FileName = MainPath;
-                comfyUIProcess.StartInfo.WorkingDirectory = @"E:\Documents\Stable Diffusion\ComfyUI";
+                comfyUIProcess.StartInfo.WorkingDirectory = ep.GetParameter("ComfyUIPath");
                 comfyUIProcess.StartInfo.Arguments = Variables;
                 comfyUIProcess.StartInfo.UseShellExecute = true;
                 comfyUIProcess.StartInfo.CreateNoWindow = false;
@@ -230,6 +230,12 @@ namespace ComfyBridge
                 if (!IsUnderFolder(outputDir, outputDir + request.FinalFileName))
                 {
                     Console.WriteLine($"Error processing request: invalid file name {request.FinalFileName}");
+                    return;
+                }
+                if ((!string.IsNullOrEmpty(request.ReferenceImage) && !CopyImageToInputPath(request.ReferenceImage))
+                    || (!string.IsNullOrEmpty(request.FaceImage) && !CopyImageToInputPath(request.FaceImage)))
+                {
+                    Console.WriteLine($"Error processing request: input image not found for {request.FinalFileName}");
                     return;
                 }
 
@@ -430,7 +436,7 @@ namespace ComfyBridge
             }
 
             // If not found locally, try download from the file server
-            string fileUpUrl = "https://files.example/api/files/" + FileName;
+            string fileUpUrl = ep.GetParameter("FileServerURL") + FileName;
 
             using (var client = new WebClient())
             {
