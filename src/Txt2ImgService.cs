@@ -42,7 +42,7 @@ namespace ComfyBridge
         {
             // A PID of 0 is the "never started" default from settings. A saved PID lets a backend
             // started by an earlier run of this program be reused instead of launching a second
-            // copy, but any unrelated process that now has that PID also counts as running.
+            // copy; a process that now has that PID counts only if it runs the backend's executable.
             if (Properties.Settings.Default.ComfyUIProcessID == 0 || !IsProcessRunning(Properties.Settings.Default.ComfyUIProcessID))
             {
                 string MainPath = ep.GetParameter("ComfyUIPythonPath");
@@ -159,11 +159,12 @@ namespace ComfyBridge
             {
                 string rawResult = streamReader.ReadToEnd();
                 Newtonsoft.Json.Linq.JObject parsedResult = Newtonsoft.Json.Linq.JObject.Parse(rawResult);
-                // These casts throw if "data" is empty or a field is missing. The parsed values
-                // are not used, and the method always returns an empty string.
+                // These casts throw if "data" is empty or the cost is missing; the image fields,
+                // absent from a prompt-enhancement reply, read as null. The parsed values are not
+                // used, and the method always returns an empty string.
                 decimal creditCost = (decimal)parsedResult["data"][0]["cost"];
                 string imageURL = (string)parsedResult["data"][0]["imageURL"];
-                bool hasNSFWContent = (bool)parsedResult["data"][0]["NSFWContent"];
+                bool? hasNSFWContent = (bool?)parsedResult["data"][0]["NSFWContent"];
 
             }
             return "";
@@ -216,7 +217,7 @@ namespace ComfyBridge
             }
         }
 
-        private void ProcessRequest_Comfy(Txt2ImgRequest request)
+        private void ProcessRequest_Comfy(Txt2ImgRequest request, int retries = 0)
         {
             StartComfyUI();
             _isGenerating = true;
@@ -381,9 +382,11 @@ namespace ComfyBridge
             catch
             {
                 // Any exception, including a failed POST while the backend is still starting,
-                // reruns the whole job recursively with no delay and no limit, so a persistent
-                // failure repeats until the stack overflows.
-                ProcessRequest_Comfy(request);
+                // reruns the whole job a second later, up to 60 times; then the job fails.
+                if (retries >= 60)
+                    throw;
+                Thread.Sleep(1000);
+                ProcessRequest_Comfy(request, retries + 1);
             }
             finally
             {
@@ -513,14 +516,19 @@ namespace ComfyBridge
 
             try
             {
+                // The backend started here counts while it runs, even before its module can be
+                // read; another process only while it runs the backend's executable, so a PID
+                // reused by another program does not.
+                if (comfyUIProcess != null && comfyUIProcess.Id == processId)
+                    return !comfyUIProcess.HasExited;
                 using (Process process = Process.GetProcessById(processId))
                 {
-                    return !process.HasExited;
+                    return !process.HasExited && string.Equals(process.MainModule?.FileName, ep.GetParameter("ComfyUIPythonPath"), StringComparison.OrdinalIgnoreCase);
                 }
             }
             catch
             {
-                // Process not found or access denied
+                // Process not found, or access denied to it or its module
                 return false;
             }
         }

@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the ComfyUI backend (a renderer, not rebuilt here). Standard library only.
-# Started in place of ComfyUI's python with its arguments, which it ignores. It makes input/ and
+# Run by Python in place of ComfyUI's main.py, whose options it ignores. It makes input/ and
 # output/ under its working directory, listens on 127.0.0.1:8188 and answers POST /prompt
 # ({"prompt": <workflow>}) as ComfyUI does, then writes into output/ a .txt holding the
 # workflow's prompt text (the first node input named "text") and a blank PNG of the workflow's

@@ -48,8 +48,10 @@ namespace ComfyBridge.Tests
                 }
             });
 
+            // The backend is Python running ComfyUI\main.py, which Mono passes on as ComfyUImain.py.
             string stub = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "comfyui.py"));
-            Environment.SetEnvironmentVariable("ComfyUIPythonPath", stub);
+            File.Copy(stub, Path.Combine(root, "comfy", "ComfyUImain.py"));
+            Environment.SetEnvironmentVariable("ComfyUIPythonPath", fileServer.MainModule.FileName);
             Environment.SetEnvironmentVariable("ComfyUIPath", Path.Combine(root, "comfy"));
             Environment.SetEnvironmentVariable("ComfyUIOutputPath", output);
             Environment.SetEnvironmentVariable("ComfyUIInputPath", input);
@@ -62,6 +64,14 @@ namespace ComfyBridge.Tests
         public void Dispose()
         {
             service.StopService();
+            KillBackend();
+            fileServer.Kill();
+            fileServer.WaitForExit();
+            Directory.Delete(root, true);
+        }
+
+        private static void KillBackend()
+        {
             try
             {
                 using (Process backend = Process.GetProcessById(Settings.Default.ComfyUIProcessID))
@@ -76,9 +86,6 @@ namespace ComfyBridge.Tests
             }
             Settings.Default.ComfyUIProcessID = 0;
             Settings.Default.Save();
-            fileServer.Kill();
-            fileServer.WaitForExit();
-            Directory.Delete(root, true);
         }
 
         private static string Workflow(int width, int height, string loadImages = "")
@@ -103,7 +110,7 @@ namespace ComfyBridge.Tests
             var clock = Stopwatch.StartNew();
             while (!done())
             {
-                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), "timed out");
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(120), "timed out");
                 Thread.Sleep(100);
             }
         }
@@ -162,6 +169,34 @@ namespace ComfyBridge.Tests
 
             WaitFor(() => File.Exists(images + "after.png"));
             Assert.False(File.Exists(images + "lost.png"));
+        }
+
+        [Fact]
+        public void WorkflowTheBackendRejectsIsDroppedAfterItsRetries()
+        {
+            Generate(Workflow(8, 8, LoadImage("10", "absent.png")), "rejected.png");
+            Generate(Workflow(8, 8), "after.png");
+
+            WaitFor(() => File.Exists(images + "after.png"));
+            Assert.False(File.Exists(images + "rejected.png"));
+        }
+
+        [Fact]
+        public void SavedPidOfAnotherProgramStillStartsTheBackend()
+        {
+            service.StopService();
+            KillBackend();
+            using (Process other = Process.Start(new ProcessStartInfo("sleep", "300") { UseShellExecute = false }))
+            {
+                Settings.Default.ComfyUIProcessID = other.Id;
+                Settings.Default.Save();
+                var restarted = new Txt2ImgService();
+                restarted.AddRequest(Workflow(8, 8), "", "after.png", "", "", "", "", "");
+
+                WaitFor(() => File.Exists(images + "after.png"));
+                restarted.StopService();
+                other.Kill();
+            }
         }
     }
 }
