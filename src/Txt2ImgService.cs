@@ -46,12 +46,12 @@ namespace ComfyBridge
             if (Properties.Settings.Default.ComfyUIProcessID == 0 || !IsProcessRunning(Properties.Settings.Default.ComfyUIProcessID))
             {
                 string MainPath = ep.GetParameter("ComfyUIPythonPath");
-                string Variables = @"-s ComfyUI\main.py --windows-standalone-build --disable-auto-launch";
+                string arguments = @"-s ComfyUI\main.py --windows-standalone-build --disable-auto-launch";
 
                 comfyUIProcess = new Process();
                 comfyUIProcess.StartInfo.FileName = MainPath;
                 comfyUIProcess.StartInfo.WorkingDirectory = ep.GetParameter("ComfyUIPath");
-                comfyUIProcess.StartInfo.Arguments = Variables;
+                comfyUIProcess.StartInfo.Arguments = arguments;
                 comfyUIProcess.StartInfo.UseShellExecute = true;
                 comfyUIProcess.StartInfo.CreateNoWindow = false;
                 comfyUIProcess.Start();
@@ -280,8 +280,8 @@ namespace ComfyBridge
                 int count = 0;
                 string promptString = "";
                 // prompt update
-                FileInfo[] lastModifiedTextFile = d.GetFiles("*.txt").Where(f => f.CreationTime > startTime || f.LastWriteTime > startTime).ToArray();
-                newFileCount = lastModifiedTextFile.Length;
+                FileInfo[] newFiles = d.GetFiles("*.txt").Where(f => f.CreationTime > startTime || f.LastWriteTime > startTime).ToArray();
+                newFileCount = newFiles.Length;
                 count = 0;
                 // Poll about once per second for a text file created or written after submission;
                 // the first match is taken as this job's output prompt. Any unrelated .txt touched
@@ -289,8 +289,8 @@ namespace ComfyBridge
                 // this job's files.
                 while (newFileCount == 0)
                 {
-                    lastModifiedTextFile = d.GetFiles("*.txt").Where(f => f.CreationTime > startTime || f.LastWriteTime > startTime).ToArray();
-                    newFileCount = lastModifiedTextFile.Length;
+                    newFiles = d.GetFiles("*.txt").Where(f => f.CreationTime > startTime || f.LastWriteTime > startTime).ToArray();
+                    newFileCount = newFiles.Length;
                     count++;
                     // After roughly 900 polls (about 15 minutes at 1 second each) the backend is
                     // treated as stalled: it is killed, restarted, given 10 seconds to come up,
@@ -311,22 +311,22 @@ namespace ComfyBridge
                         Thread.Sleep(1000);
                     }
                 }
-                promptString = System.IO.File.ReadAllText(lastModifiedTextFile[0].FullName);
+                promptString = System.IO.File.ReadAllText(newFiles[0].FullName);
                 request.Positive = promptString;
                 // The prompt file is deleted once read, so it cannot match a later job's wait.
-                System.IO.File.Delete(lastModifiedTextFile[0].FullName);
+                System.IO.File.Delete(newFiles[0].FullName);
 
                 // image update
-                lastModifiedTextFile = d.GetFiles("*.png").Concat(d.GetFiles("*.webp")).Where(f => f.CreationTime > startTime || f.LastWriteTime > startTime).ToArray();
-                newFileCount = lastModifiedTextFile.Length;
+                newFiles = d.GetFiles("*.png").Concat(d.GetFiles("*.webp")).Where(f => f.CreationTime > startTime || f.LastWriteTime > startTime).ToArray();
+                newFileCount = newFiles.Length;
                 count = 0;
                 // Same stall rule as the text wait, applied to the first .png or .webp written
                 // after submission; .png files are listed before .webp, so a .png wins when both
                 // exist.
                 while (newFileCount == 0)
                 {
-                    lastModifiedTextFile = d.GetFiles("*.png").Concat(d.GetFiles("*.webp")).Where(f => f.CreationTime > startTime || f.LastWriteTime > startTime).ToArray();
-                    newFileCount = lastModifiedTextFile.Length;
+                    newFiles = d.GetFiles("*.png").Concat(d.GetFiles("*.webp")).Where(f => f.CreationTime > startTime || f.LastWriteTime > startTime).ToArray();
+                    newFileCount = newFiles.Length;
                     count++;
                     if (count > 900)
                     {
@@ -343,7 +343,7 @@ namespace ComfyBridge
                         Thread.Sleep(1000);
                     }
                 }
-                var fileFound = lastModifiedTextFile[0].FullName;
+                var fileFound = newFiles[0].FullName;
                 // FileToBase64 returning an empty string is treated as "file not readable yet"
                 // (the backend may still hold it open), so this retries every second with no upper
                 // bound.
@@ -364,7 +364,7 @@ namespace ComfyBridge
 
                 // The generated image is removed from the backend output folder after it has been
                 // copied, so it cannot be picked up by the next job.
-                System.IO.File.Delete(lastModifiedTextFile[0].FullName);
+                System.IO.File.Delete(newFiles[0].FullName);
 
                 // cleanup input files for image to image and face to image
                 string inputDir = ep.GetParameter("ComfyUIInputPath") + "\\";
