@@ -357,9 +357,7 @@ namespace ComfyBridge
                     }
                 }
 
-                string sourceDir = ep.GetParameter("AIImagePath");
-                string fileName = sourceDir + request.FinalFileName;
-                FileInfo fi = new FileInfo(fileName);
+                string fileName = outputDir + request.FinalFileName;
                 gf.Base64ToFile(base64String, fileName);
 
                 // The generated image is removed from the backend output folder after it has been
